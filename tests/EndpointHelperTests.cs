@@ -23,11 +23,11 @@ namespace Backend.Tests
 
             public CommunicationState State { get; private set; }
 
-            public event EventHandler Closed;
-            public event EventHandler Closing;
-            public event EventHandler Faulted;
-            public event EventHandler Opened;
-            public event EventHandler Opening;
+            public event EventHandler Closed { add { } remove { } }
+            public event EventHandler Closing { add { } remove { } }
+            public event EventHandler Faulted { add { } remove { } }
+            public event EventHandler Opened { add { } remove { } }
+            public event EventHandler Opening { add { } remove { } }
 
             public void Abort()
             {
