@@ -317,13 +317,12 @@ namespace Cyretix.As.Oib.Common.Utilities
                 }
                 if (wait)
                 {
-                    // Here the event is read from the dictionary again outside the lock rather
-                    // than using channelOpenedEvent. Another thread can replace or remove the
-                    // entry in between. The wait is fixed at 30 seconds and does not use
-                    // openTimeout. A timeout only logs; the cached channel is still returned even
-                    // if it is not open.
+                    // The event captured under the lock is waited on, so another thread that
+                    // replaces or removes the entry in between does not matter here. The wait is
+                    // fixed at 30 seconds and does not use openTimeout. A timeout only logs; the
+                    // cached channel is still returned even if it is not open.
                     if (
-                        !DictChannels[clientIdentifier][endPointIdp].Event.WaitOne(30000))
+                        !channelOpenedEvent.WaitOne(30000))
                     {
                         Logger.DoLog(Logger.LogLevel.Warn,
                             "GetChannel({0}, {1}, {2}, {3}, {4}) wait timed out without getting an open channel",
@@ -1568,8 +1567,21 @@ namespace Cyretix.As.Oib.Common.Utilities
             }
         }
 
+        /// <summary>
+        /// The retry invokes the delegate's method on a new channel of interfaceType, so the method
+        /// must be declared by that interface or by an interface it derives from.
+        /// </summary>
+        /// <exception cref="ArgumentException">Thrown if the method is not one of interfaceType</exception>
         private static void CheckMethodType(System.Reflection.MethodInfo mi, Type interfaceType)
         {
+            Type declaringType = mi.DeclaringType;
+            if (declaringType != interfaceType &&
+                !(declaringType != null && declaringType.IsInterface && declaringType.IsAssignableFrom(interfaceType)))
+            {
+                throw new ArgumentException(string.Format(
+                    "The method {0} of {1} is not a method of {2}, so it can't be retried on a new channel.",
+                    mi.Name, declaringType, interfaceType), "method");
+            }
         }
 
         #region Private Methods

@@ -5,6 +5,12 @@ using Xunit;
 
 namespace Backend.Tests
 {
+    /// <summary>A contract that derives the methods it is called through.</summary>
+    [ServiceContract]
+    public interface IDerivedEchoService : IEchoService
+    {
+    }
+
     [Collection("wcf")]
     public class ReliableCallTests : IDisposable
     {
@@ -46,6 +52,26 @@ namespace Backend.Tests
             Assert.Equal(callsBefore + 1, EchoService.Calls);
             Assert.Throws<EndpointNotFoundException>(() => EndpointCache.DoReliableCall<string, IEchoService,
                 string>("job8", ServiceFixture.DeadHttp, dead.Echo, "y"));
+        }
+
+        [Fact]
+        public void OnlyMethodsOfTheContractOrItsBasesAreAccepted()
+        {
+            IEchoService live = EndpointCache.GetChannel<IEchoService>("job8", ServiceFixture.Http);
+            bool ran = false;
+
+            ArgumentException rejected = Assert.Throws<ArgumentException>(() =>
+                EndpointCache.DoReliableCall<string, IEchoService, string>("job8", ServiceFixture.Http, text =>
+                {
+                    ran = true;
+                    return text;
+                }, "lambda"));
+            string inherited = EndpointCache.DoReliableCall<string, IDerivedEchoService, string>("job8",
+                ServiceFixture.Http, live.Echo, "base");
+
+            Assert.False(ran);
+            Assert.Contains("IEchoService", rejected.Message);
+            Assert.Equal("echo:base", inherited);
         }
     }
 }
