@@ -97,13 +97,12 @@ namespace Backend.Tests
         [Fact]
         public void FactoryBindingFollowsSchemeWithTransportSecurityForHttps()
         {
-            TimeSpan open = TimeSpan.FromSeconds(3);
-            Binding https = GetChannelFactoryInternal<IEchoService>("", "https://localhost:18740/echo", true,
-                TimeSpan.FromSeconds(1), open, TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(5)).Endpoint.Binding;
-            Binding http = GetChannelFactoryInternal<IEchoService>("", ServiceFixture.Http, true,
-                TimeSpan.FromSeconds(1), open, TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(5)).Endpoint.Binding;
-            Binding tcp = GetChannelFactoryInternal<IEchoService>("", ServiceFixture.Tcp, true,
-                TimeSpan.FromSeconds(1), open, TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(5)).Endpoint.Binding;
+            Func<string, Binding> bindingFor = address => GetChannelFactoryInternal<IEchoService>("", address, true,
+                TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(5))
+                .Endpoint.Binding;
+            Binding https = bindingFor("https://localhost:18740/echo");
+            Binding http = bindingFor(ServiceFixture.Http);
+            Binding tcp = bindingFor(ServiceFixture.Tcp);
 
             Assert.Equal(BasicHttpSecurityMode.Transport, Assert.IsType<BasicHttpBinding>(https).Security.Mode);
             Assert.Equal(BasicHttpSecurityMode.None, Assert.IsType<BasicHttpBinding>(http).Security.Mode);

@@ -1,7 +1,6 @@
 using System;
 using System.ServiceModel;
 using System.Threading;
-using Cyretix.As.Oib.Common.Utilities;
 using Xunit;
 
 namespace Backend.Tests
@@ -72,7 +71,6 @@ namespace Backend.Tests
 
         public void Dispose()
         {
-            EndpointCache.ReleaseAllChannels();
             _host.Close();
         }
     }
