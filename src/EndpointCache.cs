@@ -318,15 +318,17 @@ namespace Cyretix.As.Oib.Common.Utilities
                 if (wait)
                 {
                     // The event captured under the lock is waited on, so another thread that
-                    // replaces or removes the entry in between does not matter here. The wait is
-                    // fixed at 30 seconds and does not use openTimeout. A timeout only logs; the
-                    // cached channel is still returned even if it is not open.
+                    // replaces or removes the entry in between does not matter here, except that
+                    // RemoveEndpoints closes the event and the wait then throws. The wait is
+                    // fixed at 30 seconds and does not use openTimeout. A timeout is logged and
+                    // thrown, since the cached channel is still not open.
                     if (
                         !channelOpenedEvent.WaitOne(30000))
                     {
                         Logger.DoLog(Logger.LogLevel.Warn,
                             "GetChannel({0}, {1}, {2}, {3}, {4}) wait timed out without getting an open channel",
                             clientIdentifier, factory, openTimeout, forceCreateNewChannel, level);
+                        throw new TimeoutException("GetChannel(): the wait for the cached channel to open timed out");
                     }
                 }
                 else

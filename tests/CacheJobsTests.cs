@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using Cyretix.As.Oib.Common.Utilities;
@@ -86,6 +88,30 @@ namespace Backend.Tests
             Assert.All(results, result => Assert.Same(shared, result.Item1));
             Assert.All(results, result => Assert.Equal(CommunicationState.Opened, result.Item2));
             Assert.Equal("echo:shared", shared.Echo("shared"));
+        }
+
+        [Fact]
+        public async Task WaiterWhoseWaitTimesOutGetsTimeoutExceptionNotTheOpeningChannel()
+        {
+            // A listener that accepts and never answers keeps the first caller's open going.
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 18741);
+            silent.Start();
+            Task<TcpClient> accepted = silent.AcceptTcpClientAsync();
+            ChannelFactory<IEchoService> factory = new ChannelFactory<IEchoService>(
+                new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:18741/echo");
+            Task opener = Task.Run(() => EndpointCache.GetChannel("job5-wait", factory, TimeSpan.Zero));
+            try
+            {
+                using (await accepted)
+                {
+                    Assert.Throws<TimeoutException>(() => EndpointCache.GetChannel("job5-wait", factory, TimeSpan.Zero));
+                }
+            }
+            finally
+            {
+                silent.Stop();
+                await Task.WhenAny(opener, Task.Delay(10000));
+            }
         }
 
         [Fact]
